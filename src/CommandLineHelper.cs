@@ -18,9 +18,9 @@ namespace SOLTENOR.ZENRIFEN.Console
         public Arguments(string[] args)
         {
             Parameters = new StringDictionary();
-            // Splits on a leading "-", "--" or "/" and on the first "=" or ":"; with a count of 3,
-            // later separators stay in the value, so "/p:a:b" gives the value "a:b".
-            Regex Spliter = new Regex(@"^-{1,2}|^/|=|:",
+            // Splits on a leading "-", "--" or "/" and on the first "=" or ":" after that name, so
+            // "/p:a:b" gives the value "a:b" and a bare value such as "C:\x" stays whole.
+            Regex Spliter = new Regex(@"^-{1,2}|^/|(?<=^(?:-{1,2}|/)[^=:]*)[=:]",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             // Strips at most one optional quote at each end; the lazy group lets the trailing

@@ -92,13 +92,14 @@ namespace SOLTENOR.ZENRIFEN.Console.Tests
         [Fact]
         public void ArgumentsFollowTheDocumentedForms()
         {
-            var args = new Arguments(new[] { "-a", "one", "--B=two", "/c:\"x:y\"", "/a:again", "-flag", "/d:'q'", "stray", "-last" });
+            var args = new Arguments(new[] { "-a", "one", "--B=two", "/c:\"x:y\"", "/a:again", "-flag", "/d:'q'", "stray", "-path", @"C:\in.json", "-last" });
 
             Assert.Equal("one", args["A"]);
             Assert.Equal("two", args["b"]);
             Assert.Equal("x:y", args["c"]);
             Assert.Equal("true", args["flag"]);
             Assert.Equal("q", args["d"]);
+            Assert.Equal(@"C:\in.json", args["path"]);
             Assert.Equal("true", args["last"]);
             Assert.Null(args["stray"]);
             Assert.Throws<ArgumentException>(() => new Arguments(null));
