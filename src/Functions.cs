@@ -50,7 +50,7 @@ namespace SOLTENOR.ZENRIFEN.Console
                     // date strings into DateTime by default.
                     DateTime date = (DateTime)(((JValue)parameters[0]).Value);
                     // The short date form follows the current culture.
-                    writer.WriteSafeString($@"{date.ToShortDateString()}");
+                    writer.WriteSafeString(date.ToShortDateString());
                     return;
                 }
                 else
@@ -59,7 +59,7 @@ namespace SOLTENOR.ZENRIFEN.Console
                     // A second argument is a .NET format string, for example "yyyy-MM-dd" giving
                     // "2020-01-31"; arguments past the second are ignored.
                     String format = (String)parameters[1];
-                    writer.WriteSafeString($@"{date.ToString(format)}");
+                    writer.WriteSafeString(date.ToString(format));
                     return;
                 }
             });
@@ -95,7 +95,7 @@ namespace SOLTENOR.ZENRIFEN.Console
             byte[] buffer = new byte[bufferSize];
             int read;
 
-            while ((canContinue == null || canContinue != null && canContinue()) && ((read = input.Read(buffer, 0, buffer.Length)) > 0))
+            while ((canContinue == null || canContinue()) && ((read = input.Read(buffer, 0, buffer.Length)) > 0))
             {
                 output.Write(buffer, 0, read);
             }
